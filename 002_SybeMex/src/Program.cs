@@ -56,6 +56,7 @@ namespace SybeMex {
 		private static readonly Guid m_gdSynSignature = new Guid("{A7300204-6E1A-411D-826A-3BFAB3DAB3D7}");
 		
         private AppServiceConnection connection = null;
+        private NotifyIcon notifyIcon = null;
 
         private static SybeMexApplicationContext apc = null;
         
@@ -81,6 +82,13 @@ namespace SybeMex {
                 += new Microsoft.Win32.SessionSwitchEventHandler(this.SystemEvents_SessionSwitch);
             Microsoft.Win32.SystemEvents.PowerModeChanged 
                 += new Microsoft.Win32.PowerModeChangedEventHandler(this.SystemEvents_PowerModeChanged);
+
+            // The tray menu opens the app or exits the helper.
+            notifyIcon = new NotifyIcon();
+            notifyIcon.Icon = System.Drawing.SystemIcons.Application;
+            notifyIcon.Text = "SybeMex";
+            notifyIcon.ContextMenu = new ContextMenu(new MenuItem[] { new MenuItem("Open", OpenApp), new MenuItem("Exit", Exit) });
+            notifyIcon.Visible = true;
 
             Thread thr = new Thread(new ThreadStart(ThreadProc));
             thr.Start();
@@ -127,6 +135,7 @@ namespace SybeMex {
             // The "exit" message is sent before the message loop stops, so the companion app hears
             // of the exit while the channel is still open.
             await this.SendToUWP(message);
+            notifyIcon.Visible = false;
             Application.Exit();
         }
 
@@ -173,6 +182,13 @@ namespace SybeMex {
             message.Add("HandShake", valueSet);
 
             await connection.SendMessageAsync(message);            
+        }
+
+        private void Connection_ServiceClosed(AppServiceConnection sender, AppServiceClosedEventArgs args) {
+            // The closed connection is dropped, so the next launch's signal makes
+            // BuildAppServiceConnection open a new one.
+            sender.Dispose();
+            connection = null;
         }
         
 
