@@ -654,6 +654,10 @@ namespace RenvoRix
             // Reset delete fingerprint button
             this.Button1DeleteFP.IsEnabled = false;
 
+            // Delete All is shown to admins only, as erasing all records is what deleting the
+            // local-user entry does, which a non-admin may not.
+            this.ButtonDeleteAllFP.Visibility = (iIsAdminFalg == 1) ? Visibility.Visible : Visibility.Collapsed;
+
             // Status bar messages
             var resourceLoader = ResourceLoader.GetForCurrentView();
             // "Connected" is shown only once the RPC service has started successfully.
