@@ -304,7 +304,10 @@ namespace RenvoRix
                 }
                 catch (Exception)
                 {
-                    semaphoreSlim.Release();
+                    // The finally above has already released the slot when the throw came from
+                    // inside its try.
+                    if (semaphoreSlim.CurrentCount == 0)
+                        semaphoreSlim.Release();
                     return false;
                 }
             }
@@ -389,8 +392,9 @@ namespace RenvoRix
                     lock (this.ListViewLock)
                     {
                         // For erase-by-id, uiValue is the index into userDetails of the removed
-                        // entry, so it must be below NUMBER_OF_USERS.
-                        this.userDetails[uiValue] = null;
+                        // entry; NUMBER_OF_USERS means no row held it.
+                        if (uiValue < NUMBER_OF_USERS)
+                            this.userDetails[uiValue] = null;
                         // The count is only lowered while it is above zero, so the unsigned value
                         // cannot wrap round to its maximum.
                         if (this.m_devinfo.uiRecCount > 0)

@@ -17,9 +17,9 @@ namespace RenvoRix
 
         /// <summary>
         /// Reads the enrolled records when a client is open; with none, or when the service
-        /// fails, the list is empty. uiRetCode is a copy, so the caller's code is not changed.
+        /// fails, the list is empty. uiRetCode gets the service's code.
         /// </summary>
-        List<EnrolledUsers> GetEnrolledUsers(uint uiRetCode)
+        List<EnrolledUsers> GetEnrolledUsers(ref uint uiRetCode)
         {
             List<EnrolledUsers> enrolledUsers = new List<EnrolledUsers>();
             if (rpcClient == IntPtr.Zero)

@@ -223,13 +223,15 @@ namespace RenvoRix
 
         /// <summary>
         /// Opens a new RPC client and records the start time from the system FILETIME, split into
-        /// its 32-bit halves. Any existing handle is overwritten without being closed. If
-        /// initialization fails, NotifyIfAnyError restores the buttons and activity stays off.
+        /// its 32-bit halves. Any existing handle is closed first. If initialization fails,
+        /// NotifyIfAnyError restores the buttons and activity stays off.
         /// </summary>
         internal async Task StartActivities(int sampleRate)
         {
             await Task.Run(() =>
             {
+                if (rpcClient != IntPtr.Zero)
+                    RpcClientClose(rpcClient);
                 this.rpcClient = IntPtr.Zero;
                 this.SampleMessage = "";
                 this.StartButtonEnabled = false;
@@ -366,8 +368,7 @@ namespace RenvoRix
     
     /// <summary>
     /// Fills userDetails with one "name&lt;TAB&gt;count" line per enrolled user and sets
-    /// user_count. It returns uiRetCode, which is always 0 here, because the value passed into
-    /// GetEnrolledUsers is a copy.
+    /// user_count. It returns the service's code from GetEnrolledUsers.
     /// </summary>
     uint GetRecordData(string[] userDetails)
         {
@@ -388,7 +389,7 @@ namespace RenvoRix
 
 
             //retrieve the contents of the records
-            enrolledUsers = GetEnrolledUsers(uiRetCode);
+            enrolledUsers = GetEnrolledUsers(ref uiRetCode);
             // The map is rebuilt on every query, so DeleteUserRecord can only resolve names shown
             // by the most recent listing.
             SidNameMap.Clear();
@@ -424,10 +425,11 @@ namespace RenvoRix
                             {
                                 Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                             }
-                            // Copies a fixed 68 bytes from the native SID, which assumes the
-                            // converted SID is at least that long; a shorter SID would make this
-                            // read past it. The same buffer is reused for every user in the loop.
-                            Marshal.Copy(sid, sidByteArray, 0, 68);
+                            // Copies the SID's own length: 8 bytes of header, then 4 bytes for each
+                            // sub-authority, whose count is its second byte. The same buffer is
+                            // reused for every user in the loop.
+                            Marshal.Copy(sid, sidByteArray, 0, 8 + 4 * Marshal.ReadByte(sid, 1));
+                            Marshal.FreeHGlobal(sid);
                             // The name buffers start at their default capacity. When the call
                             // fails, cbUserName and cbDomainName come back holding the required
                             // sizes. The counts are not reset between users, so each later lookup
@@ -437,18 +439,22 @@ namespace RenvoRix
                                 //The first call returns the required sizes; resize the StringBuilders and call again.
                                 UserName.EnsureCapacity((int)cbUserName); 
                                 DomainName.EnsureCapacity((int)cbDomainName);
-                                // The result of the retry is not checked. On failure the builders
-                                // keep whatever text they already held, and that text is read
-                                // below.
-                                ServiceViewModel.LookupAccountSid(null, sidByteArray, UserName, ref cbUserName, DomainName, ref cbDomainName, out peUse);
+                                // A failed retry throws, so the catch below clears the names.
+                                if (!ServiceViewModel.LookupAccountSid(null, sidByteArray, UserName, ref cbUserName, DomainName, ref cbDomainName, out peUse))
+                                {
+                                    Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                                }
                             }
 
                         }
                         catch
                         {
                             // This entry is overwritten a few lines below by the domain\name line,
-                            // because execution carries on after the catch block.
+                            // because execution carries on after the catch block. The names are
+                            // cleared so that line shows "Unknown", not the previous user's name.
                             userDetails[user_count] = "Unknown";
+                            UserName.Clear();
+                            DomainName.Clear();
                         }
 
 
@@ -465,10 +471,9 @@ namespace RenvoRix
                         // give "PC\alice\t3". The array must hold as many slots as there are
                         // distinct users.
                         userDetails[user_count] = domainName + "\\" + userName + "\t" + item.Count;
-                        // Dictionary.Add throws on a duplicate key. That happens if two SIDs
-                        // resolve to the same domain\name, for instance when both fall back to
-                        // "Unknown".
-                        SidNameMap.Add(domainName + "\\" + userName, item.key);
+                        // Two SIDs can resolve to the same domain\name, for instance when both fall
+                        // back to "Unknown"; the later one then takes the name.
+                        SidNameMap[domainName + "\\" + userName] = item.key;
                         user_count++;
                     }
 
@@ -531,6 +536,7 @@ namespace RenvoRix
         {
             await Task.Run(() =>
             {
+                actvOn = false;
                 StopButtonEnabled = false;
                 // The slider is toggled off and then on, raising two notifications and ending in
                 // the enabled state.
@@ -580,7 +586,8 @@ namespace RenvoRix
                     {
                         Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                     }
-                    Marshal.Copy(sid, sidByteArray, 0, 68);
+                    Marshal.Copy(sid, sidByteArray, 0, 8 + 4 * Marshal.ReadByte(sid, 1));
+                    Marshal.FreeHGlobal(sid);
                     uint uiRetCode = 0;
                     if (rpcClient != IntPtr.Zero)
                     {
@@ -588,21 +595,22 @@ namespace RenvoRix
                         // length.
                         uiRetCode = (uint)DeleteUserRecord(rpcClient, sidByteArray, 68);
                        
-                        // Looks for the index of the first row containing UserItem. If there is no
+                        // Looks for the index of the first row whose name is UserItem. If there is no
                         // match, i ends at NUMBER_OF_USERS, and that value is what gets reported.
                         int i = 0;
                         for (; i < NUMBER_OF_USERS; i++)
                         {
                             if (userDetails[i] != null)
                             {
-                                if (userDetails[i].Contains(UserItem))
+                                if (userDetails[i].StartsWith(UserItem + "\t"))
                                 {
                                     break;
                                 }
                             }
                         }
-                        // Decremented whether or not the native delete succeeded.
-                        user_count--;
+                        // Decremented only when the native delete succeeded.
+                        if (uiRetCode == 0)
+                            user_count--;
 
 
                         // The third argument is the row index of the deleted user, not a value
@@ -612,6 +620,7 @@ namespace RenvoRix
                 }
                 catch (Exception ex)
                 {
+                    OnIoctlCallback(dwItemCode, (uint)ex.HResult, 0u);
                 }
 
             }

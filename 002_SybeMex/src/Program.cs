@@ -148,10 +148,10 @@ namespace SybeMex {
                 connection.ServiceClosed += Connection_ServiceClosed;
                 connection.RequestReceived += Connection_RequestReceived;
                 var status = await connection.OpenAsync();
-                // On failure the connection field stays set, so later calls skip opening again and
-                // use a connection that never opened.
+                // On failure the connection is dropped, so the next call opens a new one.
                 if (status != AppServiceConnectionStatus.Success)
                 {
+                    connection = null;
                     MessageBox.Show("Status: " + status.ToString());                    
                     return;
                 }
@@ -169,6 +169,7 @@ namespace SybeMex {
                 var status = await connection.OpenAsync();
                 if (status != AppServiceConnectionStatus.Success)
                 {
+                    connection = null;
                     MessageBox.Show("Status: " + status.ToString());                    
                     return;
                 }
@@ -201,8 +202,8 @@ namespace SybeMex {
                 var principal = new WindowsPrincipal(id);
                 // The check matches the Administrators SID text inside any claim value of the
                 // current token, so it returns 1 only when that group appears among the user's
-                // claims.
-                if (principal.UserClaims.Any(x => x.Value.Contains(sid.Value)))
+                // claims. A deny-only claim, as in a UAC filtered token, does not count.
+                if (principal.UserClaims.Any(x => x.Type != System.Security.Claims.ClaimTypes.DenyOnlySid && x.Value.Contains(sid.Value)))
                     isAdmin = 1;
             }
 
@@ -268,11 +269,13 @@ namespace SybeMex {
                 response.Add("response", false);
             }    
 
-            await args.Request.SendResponseAsync(response);
-
-            // Complete the deferral so that the platform knows that we're done responding to the app service call.
-            // Note for error handling: this must be called even if SendResponseAsync() throws an exception.
-            deferral.Complete();
+            try {
+                await args.Request.SendResponseAsync(response);
+            } finally {
+                // Complete the deferral so that the platform knows that we're done responding to the app service call.
+                // Note for error handling: this must be called even if SendResponseAsync() throws an exception.
+                deferral.Complete();
+            }
         }
 
     }
