@@ -16,7 +16,7 @@ using Windows.UI.Xaml.Data;
 
 namespace RenvoRix
 {
-    [Bindable]
+    [Windows.UI.Xaml.Data.Bindable]
     public partial class ServiceViewModel : INotifyPropertyChanged
     {
         public enum SID_NAME_USE
