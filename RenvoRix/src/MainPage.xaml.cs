@@ -60,7 +60,7 @@ namespace RenvoRix
             // helper is started.
             if (ApiInformation.IsApiContractPresent("Windows.ApplicationModel.FullTrustAppContract", 1, 0))
             {
-                // Launch the grfull-srusted helper process.
+                // Launch the full-trusted helper process.
                 await Windows.ApplicationModel.FullTrustProcessLauncher.LaunchFullTrustProcessForCurrentAppAsync();
             }
          }
@@ -361,7 +361,7 @@ namespace RenvoRix
         /// </summary>
         private async void OnServiceCallback(UInt32 dwItemCode, UInt32 uiRetCode, UInt32 uiValue)
         {
-            bool bEgrestAsy = true;
+            bool bSendNextRequest = true;
             // check success of initialize with Service
             if (dwItemCode == (UInt32)CDevInfo.ecSynItemCode.ecWB_IOCTL_START_RPC_SVC && uiRetCode == 0)
             {
@@ -404,7 +404,7 @@ namespace RenvoRix
 
                 // Erase-by-id and the set requests are sent directly rather than dequeued, so they
                 // must not pull the next queued request.
-                bEgrestAsy = false;  // Don't need update
+                bSendNextRequest = false;  // Don't need update
             }
             else if (dwItemCode == (UInt32)CDevInfo.ecSynItemCode.ecWB_IOCTL_GET_COMMON_DATA_PBA)
             {
@@ -435,19 +435,19 @@ namespace RenvoRix
             else if (dwItemCode == (UInt32)CDevInfo.ecSynItemCode.ecWB_IOCTL_SET_COMMON_DATA_PBA ||
                      dwItemCode == (UInt32)CDevInfo.ecSynItemCode.ecWB_IOCTL_SET_COMMON_DATA_SSO)
             {
-                bEgrestAsy = false;     // Don't need update
+                bSendNextRequest = false;     // Don't need update
             }
 
             // If not err, then next step
-            if (bEgrestAsy)
+            if (bSendNextRequest)
             {
                 await SendRequests();
             }
         }
 
-        public void SetItemInfo(CDevInfo.ecSynItemCode eTtemCode, UInt32 uiDeviceId, UInt32 uiValue)
+        public void SetItemInfo(CDevInfo.ecSynItemCode eItemCode, UInt32 uiDeviceId, UInt32 uiValue)
         {
-            switch (eTtemCode)
+            switch (eItemCode)
             {
                 case CDevInfo.ecSynItemCode.ecWB_IOCTL_GET_REC_COUNT:
                     m_devinfo.uiRecCount = uiValue;
@@ -568,8 +568,8 @@ namespace RenvoRix
         /// </summary>
         private async void DeviceToPage()
         {
-            int iIsAdminFalg = await IsAdminFromHelper();
-            this.m_isAdmin = iIsAdminFalg;
+            int iIsAdminFlag = await IsAdminFromHelper();
+            this.m_isAdmin = iIsAdminFlag;
 
             // The display name is looked up again if it has not been set yet, because the
             // non-admin filter below compares against it.
@@ -577,7 +577,7 @@ namespace RenvoRix
                 await QueryUser();
 
             // The list is left as it is when the admin check failed (2).
-            if (m_devinfo.uiRecCount > 0 && iIsAdminFalg != 2)
+            if (m_devinfo.uiRecCount > 0 && iIsAdminFlag != 2)
             {
                 ObservableCollection<UserInfo> userList = new ObservableCollection<UserInfo>();
                 UserInfo userInfo = new UserInfo();
@@ -601,7 +601,7 @@ namespace RenvoRix
                             // Admins see every enrolled entry. Other users only see entries whose
                             // name after the backslash matches their own display name or
                             // SecureBio.UserName.
-                            if (iIsAdminFalg == 1)
+                            if (iIsAdminFlag == 1)
                             {
                                 UserInfo newUserInfo = new UserInfo();
 
@@ -660,7 +660,7 @@ namespace RenvoRix
 
             // Delete All is shown to admins only, as erasing all records is what deleting the
             // local-user entry does, which a non-admin may not.
-            this.ButtonDeleteAllFP.Visibility = (iIsAdminFalg == 1) ? Visibility.Visible : Visibility.Collapsed;
+            this.ButtonDeleteAllFP.Visibility = (iIsAdminFlag == 1) ? Visibility.Visible : Visibility.Collapsed;
 
             // Status bar messages
             var resourceLoader = ResourceLoader.GetForCurrentView();
