@@ -95,9 +95,6 @@ namespace RenvoRix
             // Listen for changes in the Window to do cool things
             Window.Current.Activated += Current_Activated;
 
-            // Get the package signature
-            String strFameName = Package.Current.Id.FamilyName;
-
             // Delete All starts hidden.
             this.ButtonDeleteAllFP.Visibility = Visibility.Collapsed;
         }
@@ -187,7 +184,7 @@ namespace RenvoRix
             if (App.Connection != null)
             {
                 ValueSet inputs = new ValueSet();
-                inputs.Add("IsAdmin", (int)0);
+                inputs.Add("IsAdmin", 0);
 
                 ValueSet handshakeRequest = new ValueSet();
                 handshakeRequest.Add("signature", MainPage.m_gdSynSignature);
@@ -764,14 +761,14 @@ namespace RenvoRix
         //
         private async void Button1DeleteFP_Click(object sender, RoutedEventArgs e)
         {
-            ContentDialog synDialog = new SynDialog();
+            SynDialog synDialog = new SynDialog();
 
             await synDialog.ShowAsync();
             // The semaphore is taken only after the dialog closes, so queued requests keep running
             // while the user decides.
             await semaphoreSlim.WaitAsync();
             {
-                if ((((SynDialog)synDialog).iResult) == (int)RESULT_TYPE.Pair_enumReturnOK)
+                if (synDialog.iResult == (int)RESULT_TYPE.Pair_enumReturnOK)
                 {
                     // user choice is delete selected user fingerprint
                     //
@@ -850,11 +847,11 @@ namespace RenvoRix
         //
         private async void ButtonDeleteAllFP_Click(object sender, RoutedEventArgs e)
         {
-            ContentDialog synDialog = new SynDialog();
+            SynDialog synDialog = new SynDialog();
             await synDialog.ShowAsync();
             // Only a confirmed dialog erases records. The list and count are cleared here without
             // waiting for the reply.
-            if ((((SynDialog)synDialog).iResult) == (int)RESULT_TYPE.Pair_enumReturnOK)
+            if (synDialog.iResult == (int)RESULT_TYPE.Pair_enumReturnOK)
             {
                 // user choice is delete all fingerprint
                 ViewModel.EraseAllRecords((UInt32)CDevInfo.ecSynItemCode.ecWB_IOCTL_ERASEREC_ALL);

@@ -374,7 +374,6 @@ namespace RenvoRix
         {
             uint uiRetCode = 0;
             List<EnrolledUsers> enrolledUsers = new List<EnrolledUsers>();
-            string sidString = string.Empty;
 
             StringBuilder UserName = new StringBuilder();
             uint cbUserName = (uint)UserName.Capacity;
@@ -412,8 +411,8 @@ namespace RenvoRix
                 {
                     // Resolve all the sids from their EnrolledUsers
                     var sidCounts = from x in enrolledUsers
-                                    group x by new { Id = x.UserName } into @group
-                                    select new { key = @group.Key.Id, Count = @group.Count(), Type = @group.GetType() };
+                                    group x by x.UserName into sidGroup
+                                    select new { key = sidGroup.Key, Count = sidGroup.Count() };
 
                     //userName ---------Multiple
                     foreach (var item in sidCounts)
@@ -486,8 +485,7 @@ namespace RenvoRix
         {
             //retrieve the contents of the records
             await Task.Run(() => {
-                uint uiRetCode = 0;
-                uiRetCode = GetRecordData(userDetails);
+                uint uiRetCode = GetRecordData(userDetails);
 
                 OnIoctlCallback(dwItemCode, uiRetCode, (uint)user_count);
 

@@ -217,7 +217,7 @@ namespace SybeMex {
 
             ValueSet response = new ValueSet();
             object tmpVal = null;
-            object hdVal = null;
+            ValueSet hdVal = null;
 
             ValueSet hd = new ValueSet();
 
@@ -227,8 +227,8 @@ namespace SybeMex {
                     // Casting straight from the message means a missing "signature" or "Key"
                     // entry, or one of another type, throws here, and the response is then never
                     // sent.
-                    if (((Guid)((ValueSet)hdVal)["signature"] == SybeMexApplicationContext.m_gdSynSignature)) {
-                        SybeMexApplicationContext.m_uiUWPUIKey = (uint)((ValueSet)hdVal)["Key"];
+                    if (((Guid)hdVal["signature"] == SybeMexApplicationContext.m_gdSynSignature)) {
+                        SybeMexApplicationContext.m_uiUWPUIKey = (uint)hdVal["Key"];
 						// The mutual key is the XOR of both random keys, so each side can derive
 						// it once it has the other's key. A later "HandShake" message must carry
 						// exactly this value.
@@ -245,7 +245,7 @@ namespace SybeMex {
             } else if (args.Request.Message.ContainsKey("HandShake") && (m_uiMutualKey != 0) && (m_uiUWPUIKey != 0)) {
                 if (args.Request.Message.TryGetValue("HandShake", out tmpVal)) {
                     hdVal = (ValueSet)tmpVal;
-                    if ((((Guid)((ValueSet)hdVal)["signature"] == SybeMexApplicationContext.m_gdSynSignature) && ((uint)((ValueSet)hdVal)["Key"] == m_uiMutualKey))) {
+                    if ((((Guid)hdVal["signature"] == SybeMexApplicationContext.m_gdSynSignature) && ((uint)hdVal["Key"] == m_uiMutualKey))) {
                         // The admin flag and the echoed handshake are sent only when "IsAdmin" is
                         // asked for. A verified request without it gets just "response" true.
                         if (args.Request.Message.ContainsKey("IsAdmin")) {
