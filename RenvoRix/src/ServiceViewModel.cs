@@ -381,7 +381,7 @@ namespace RenvoRix
             uint cbDomainName = (uint)DomainName.Capacity;
             SID_NAME_USE peUse;
             IntPtr sid = new IntPtr(0);
-            byte[] sidByteArray = new byte[68];
+            byte[] sidByteArray = new byte[SID_BUFFER_SIZE];
 
             string domainName = string.Empty;
             string userName = string.Empty;
@@ -572,7 +572,7 @@ namespace RenvoRix
 
             IntPtr sid = new IntPtr(0);
             
-            byte[] sidByteArray = new byte[68];
+            byte[] sidByteArray = new byte[SID_BUFFER_SIZE];
             // Only names present in SidNameMap, which is filled by GetRecordData, can be deleted.
             // Unknown names do nothing and trigger no callback.
             if (SidNameMap.TryGetValue(UserItem, out userSid))
@@ -591,7 +591,7 @@ namespace RenvoRix
                     {
                         // The length passed is the fixed 68-byte buffer size, not the SID's real
                         // length.
-                        uiRetCode = (uint)DeleteUserRecord(rpcClient, sidByteArray, 68);
+                        uiRetCode = (uint)DeleteUserRecord(rpcClient, sidByteArray, SID_BUFFER_SIZE);
                        
                         // Looks for the index of the first row whose name is UserItem. If there is no
                         // match, i ends at NUMBER_OF_USERS, and that value is what gets reported.
